@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -326,6 +330,134 @@ namespace TelraLor
                             });
                         }
                     }
+                }
+            }
+            catch { }
+        }
+    }
+
+    internal static class Program
+    {
+        public static string SelfTestOutPath;
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            int selfTest = Array.IndexOf(args, "--selftest");
+            if (selfTest >= 0 && selfTest + 1 < args.Length)
+            {
+                SelfTestOutPath = args[selfTest + 1];
+            }
+
+            string baseAppDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelraLor");
+            string uiDir = Path.Combine(baseAppDir, "ui");
+            Directory.CreateDirectory(uiDir);
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            foreach (string name in assembly.GetManifestResourceNames())
+            {
+                using (Stream resource = assembly.GetManifestResourceStream(name))
+                using (FileStream file = File.Create(Path.Combine(uiDir, name)))
+                {
+                    resource.CopyTo(file);
+                }
+            }
+
+            // A page synced by syncLiveUi survives a restart of the same exe version
+            string liveDir = Path.Combine(baseAppDir, "ui_live");
+            string liveVer = Path.Combine(liveDir, "base_exe_ver.txt");
+            if (File.Exists(Path.Combine(liveDir, "index.html")) && File.Exists(liveVer) && File.ReadAllText(liveVer).Trim() == "1.1.0")
+            {
+                File.Copy(Path.Combine(liveDir, "index.html"), Path.Combine(uiDir, "index.html"), true);
+            }
+
+            Icon appIcon = null;
+            try
+            {
+                appIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            }
+            catch { }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new StudioForm(baseAppDir, uiDir, Path.Combine(baseAppDir, "WebView2"), appIcon));
+        }
+
+        public static void SafeOpenUrl(string url)
+        {
+            try
+            {
+                Uri uri;
+                if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return;
+                if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeMailto) return;
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    // Mono's shell execute cannot open URLs
+                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"") { UseShellExecute = false });
+                }
+                else
+                {
+                    Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                }
+            }
+            catch { }
+        }
+
+        public static bool CreateDesktopShortcut()
+        {
+            try
+            {
+                string exe = Application.ExecutablePath;
+                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                Directory.CreateDirectory(desktop);
+                File.WriteAllText(Path.Combine(desktop, "TelraLor.url"),
+                    "[InternetShortcut]\r\nURL=" + new Uri(exe).AbsoluteUri + "\r\nIconFile=" + exe + "\r\n");
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static byte[] DownloadHttpsBytes(string url)
+        {
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps) return null;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            using (WebClient client = new WebClient())
+            {
+                return client.DownloadData(uri);
+            }
+        }
+
+        public static string ComputeSha256Hex(byte[] bytes)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                StringBuilder hex = new StringBuilder();
+                foreach (byte b in sha.ComputeHash(bytes))
+                {
+                    hex.Append(b.ToString("x2"));
+                }
+                return hex.ToString();
+            }
+        }
+    }
+
+    internal static class NativeMethods
+    {
+        [DllImport("dwmapi.dll")]
+        private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
+
+        public static void ApplyWindowTheme(IntPtr hwnd, bool dark)
+        {
+            try
+            {
+                // DWMWA_USE_IMMERSIVE_DARK_MODE is 20, and 19 on early Windows 10 builds
+                int value = dark ? 1 : 0;
+                if (DwmSetWindowAttribute(hwnd, 20, ref value, sizeof(int)) != 0)
+                {
+                    DwmSetWindowAttribute(hwnd, 19, ref value, sizeof(int));
                 }
             }
             catch { }
