@@ -99,6 +99,7 @@ namespace TelraLor.Tests
         public void Dispose()
         {
             foreach (Process process in _processes.Where(p => !p.HasExited)) process.Kill();
+            Directory.Delete(_home, true);
         }
 
         [Fact]
