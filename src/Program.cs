@@ -60,7 +60,7 @@ namespace TelraLor
 
         private void SendJsonToWeb(Dictionary<string, object> payload)
         {
-            if (IsDisposed || _webView == null || _webView.CoreWebView2 == null) return;
+            if (IsDisposed || _webView == null || (!InvokeRequired && _webView.CoreWebView2 == null)) return;
             if (InvokeRequired)
             {
                 BeginInvoke(new Action(() => SendJsonToWeb(payload)));

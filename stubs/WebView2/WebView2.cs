@@ -15,13 +15,9 @@ namespace Microsoft.Web.WebView2.Core
         Allow
     }
 
-    public class CoreWebView2EnvironmentOptions
-    {
-    }
-
     public class CoreWebView2Environment
     {
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, object options)
         {
             if (!string.IsNullOrEmpty(userDataFolder))
             {
@@ -141,14 +137,21 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         public Color DefaultBackgroundColor { get; set; }
 
-        public CoreWebView2 CoreWebView2 { get; private set; }
+        private CoreWebView2 _core;
+
+        // As in the real control, only the UI thread may reach the core
+        public CoreWebView2 CoreWebView2
+        {
+            get
+            {
+                if (InvokeRequired) throw new InvalidOperationException();
+                return _core;
+            }
+        }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            if (CoreWebView2 == null)
-            {
-                CoreWebView2 = new CoreWebView2(this);
-            }
+            _core = _core ?? new CoreWebView2(this);
             return Task.FromResult(0);
         }
     }
