@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -111,7 +112,7 @@ namespace TelraLor
                 // Bridge receiver: bidirectional communication with desktop utility tools Open/Save
                 core.WebMessageReceived += OnWebMessageReceived;
 
-                if (!String.IsNullOrEmpty(Program.SelfTestOutPath))
+                if (!string.IsNullOrEmpty(Program.SelfTestOutPath))
                 {
                     core.NavigationCompleted += async (object s, CoreWebView2NavigationCompletedEventArgs navArgs) =>
                     {
@@ -124,12 +125,12 @@ namespace TelraLor
                                 "hasShortcut: !!document.getElementById('shortcutBtn'), " +
                                 "adFree: !document.documentElement.innerHTML.includes('adsbygoogle') " +
                                 "})");
-                            System.IO.File.WriteAllText(Program.SelfTestOutPath,
+                            File.WriteAllText(Program.SelfTestOutPath,
                                 "NAV_SUCCESS=" + navArgs.IsSuccess + "\nCHECK=" + check);
                         }
                         catch (Exception ex)
                         {
-                            System.IO.File.WriteAllText(Program.SelfTestOutPath, "ERR=" + ex.ToString());
+                            File.WriteAllText(Program.SelfTestOutPath, "ERR=" + ex.ToString());
                         }
                         this.Close();
                     };
@@ -196,7 +197,7 @@ namespace TelraLor
                     if (string.IsNullOrEmpty(url) || sha.Length != 64) return;
 
                     _uiSyncInProgress = true;
-                    System.Threading.Tasks.Task.Run(() =>
+                    Task.Run(() =>
                     {
                         try
                         {
@@ -236,7 +237,7 @@ namespace TelraLor
                         { "toast", "Downloading update..." }
                     });
 
-                    System.Threading.Tasks.Task.Run(() =>
+                    Task.Run(() =>
                     {
                         try
                         {
