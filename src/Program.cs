@@ -176,14 +176,12 @@ namespace TelraLor
                 {
                     if (dict.ContainsKey("url"))
                     {
-                        string url = Convert.ToString(dict["url"]);
-                        Program.SafeOpenUrl(url);
+                        Program.SafeOpenUrl(Convert.ToString(dict["url"]));
                     }
                 }
                 else if (type == "createShortcut")
                 {
-                    bool ok = Program.CreateDesktopShortcut();
-                    if (ok)
+                    if (Program.CreateDesktopShortcut())
                     {
                         SendJsonToWeb(new Dictionary<string, object> { { "type", "shortcutCreated" } });
                     }
@@ -296,13 +294,11 @@ namespace TelraLor
                         dlg.Filter = "Urdu & InPage Files (*.txt;*.inp)|*.txt;*.inp|All Files (*.*)|*.*";
                         if (dlg.ShowDialog(this) == DialogResult.OK)
                         {
-                            byte[] fileBytes = File.ReadAllBytes(dlg.FileName);
-                            string base64 = Convert.ToBase64String(fileBytes);
                             SendJsonToWeb(new Dictionary<string, object>
                             {
                                 { "type", "fileLoaded" },
                                 { "name", Path.GetFileName(dlg.FileName) },
-                                { "base64", base64 }
+                                { "base64", Convert.ToBase64String(File.ReadAllBytes(dlg.FileName)) }
                             });
                         }
                     }
@@ -321,8 +317,7 @@ namespace TelraLor
                         dlg.Filter = filter;
                         if (dlg.ShowDialog(this) == DialogResult.OK)
                         {
-                            byte[] outBytes = Convert.FromBase64String(base64);
-                            File.WriteAllBytes(dlg.FileName, outBytes);
+                            File.WriteAllBytes(dlg.FileName, Convert.FromBase64String(base64));
                             SendJsonToWeb(new Dictionary<string, object>
                             {
                                 { "type", "saveComplete" },
