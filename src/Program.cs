@@ -114,7 +114,7 @@ namespace TelraLor
 
                 if (!string.IsNullOrEmpty(Program.SelfTestOutPath))
                 {
-                    core.NavigationCompleted += async (object s, CoreWebView2NavigationCompletedEventArgs navArgs) =>
+                    core.NavigationCompleted += async (s, navArgs) =>
                     {
                         try
                         {
