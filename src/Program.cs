@@ -61,12 +61,13 @@ namespace TelraLor
 
         private void SendJsonToWeb(Dictionary<string, object> payload)
         {
-            if (IsDisposed || _webView == null || (!InvokeRequired && _webView.CoreWebView2 == null)) return;
+            if (IsDisposed || _webView == null) return;
             if (InvokeRequired)
             {
                 BeginInvoke(new Action(() => SendJsonToWeb(payload)));
                 return;
             }
+            if (_webView.CoreWebView2 == null) return;
             try
             {
                 _webView.CoreWebView2.PostWebMessageAsJson(_json.Serialize(payload));
